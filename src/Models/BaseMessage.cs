@@ -8,10 +8,6 @@ using System.Threading.Tasks;
 
 namespace RALVAVEX.NotifyMessage.Models
 {
-    public interface IMessage
-    {
-    }
-
     public abstract class BaseMessage : IMessage
     {
         public NoticeTypeEnum NoticeType;
