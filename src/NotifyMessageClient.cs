@@ -11,6 +11,12 @@ namespace RALVAVEX.NotifyMessage
 {
     public class NotifyMessageClient
     {
+        /// <summary>
+        /// 钉钉、企业微信服务地址，可指向其他服务器
+        /// </summary>
+        public static string DingDingHost = "https://oapi.dingtalk.com";
+        public static string WorkWeiXinHost = "https://qyapi.weixin.qq.com";
+
         public static async Task<SendResult> SendMessageAsync(NoticeTypeEnum noticeType, string token, string message, List<string> AtMobiles = null, bool isAtAll = false)
         {
             if (string.IsNullOrWhiteSpace(message) || string.IsNullOrEmpty(token))
@@ -31,7 +37,7 @@ namespace RALVAVEX.NotifyMessage
             {
                 text.AtSetting.IsAtAll = true;
             }
-            string url = text.IsDingDingNotice() ? $"https://oapi.dingtalk.com/robot/send?access_token={token}" : $"https://qyapi.weixin.qq.com/cgi-bin/webhook/send?key={token}";
+            string url = text.IsDingDingNotice() ? $"{DingDingHost}/robot/send?access_token={token}" : $"{WorkWeiXinHost}/cgi-bin/webhook/send?key={token}";
             string json = text.ToJson();
             return await SendAsync(url, json);
         }
@@ -42,7 +48,7 @@ namespace RALVAVEX.NotifyMessage
             {
                 return new SendResult { ErrMsg = "参数不正确", ErrCode = -1 };
             }
-            string url = message.IsDingDingNotice() ? $"https://oapi.dingtalk.com/robot/send?access_token={token}" : $"https://qyapi.weixin.qq.com/cgi-bin/webhook/send?key={token}";
+            string url = message.IsDingDingNotice() ? $"{DingDingHost}/robot/send?access_token={token}" : $"{WorkWeiXinHost}/cgi-bin/webhook/send?key={token}";
             string json = message.ToJson();
             return await SendAsync(url, json);
         }

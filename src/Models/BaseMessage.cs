@@ -306,8 +306,8 @@ namespace RALVAVEX.NotifyMessage.Models
                     description = Text,
                     picurl = PicUrl,
                     url = MessageUrl,
-                    mentioned_list = this.GetWeixinAtList(),
-                    mentioned_mobile_list = this.GetWeixinUidAtList()
+                    mentioned_list = this.GetWeixinUidAtList(),
+                    mentioned_mobile_list = this.GetWeixinAtList()
                 };
                 var info = new
                 {
@@ -345,8 +345,8 @@ namespace RALVAVEX.NotifyMessage.Models
                 var content = new
                 {
                     content = Text,
-                    mentioned_list = this.GetWeixinAtList(),//@userid
-                    mentioned_mobile_list = this.GetWeixinUidAtList()//手机号列表，提醒手机号对应的群成员(@某个成员)，@all表示提醒所有人
+                    mentioned_list = this.GetWeixinUidAtList(),//@userid
+                    mentioned_mobile_list = this.GetWeixinAtList()//手机号列表，提醒手机号对应的群成员(@某个成员)，@all表示提醒所有人
                 };
                 return msg.Replace("@", JsonConvert.SerializeObject(content));
             }
@@ -378,8 +378,8 @@ namespace RALVAVEX.NotifyMessage.Models
                 var content = new
                 {
                     content = Content,
-                    mentioned_list = this.GetWeixinAtList(),//@userid
-                    mentioned_mobile_list = this.GetWeixinUidAtList()//手机号列表，提醒手机号对应的群成员(@某个成员)，@all表示提醒所有人
+                    mentioned_list = this.GetWeixinUidAtList(),//@userid
+                    mentioned_mobile_list = this.GetWeixinAtList()//手机号列表，提醒手机号对应的群成员(@某个成员)，@all表示提醒所有人
                 };
                 return msg.Replace("@", JsonConvert.SerializeObject(content));
             }

@@ -1,0 +1,115 @@
+// 替身服务：代替本机无法访问的钉钉机器人、企业微信机器人和存放图片的网站。
+// 按真实服务的规则检查本库发送的字段，接受的消息打印为一行并保存在内存中，供测试读取。
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+
+namespace NotifyServer
+{
+    public class Server
+    {
+        /// <summary>
+        /// 接受的消息：服务名与消息体
+        /// </summary>
+        public ConcurrentQueue<(string Service, JObject Body)> Messages { get; } = new();
+
+        public WebApplication App { get; private set; }
+
+        public string Url => App.Urls.First();
+
+        private IConfiguration _settings;
+
+        public static async Task Main(string[] args)
+        {
+            var server = await StartAsync(args);
+            await server.App.WaitForShutdownAsync();
+        }
+
+        public static async Task<Server> StartAsync(params string[] args)
+        {
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+            builder.WebHost.UseUrls($"http://127.0.0.1:{builder.Configuration["HttpPort"]}");
+            var server = new Server { _settings = builder.Configuration };
+            var app = server.App = builder.Build();
+            app.MapPost("/robot/send", server.DingDingRobotAsync);
+            app.MapPost("/cgi-bin/webhook/send", server.WorkWeiXinRobotAsync);
+            app.MapGet("/files/{name}", (string name) =>
+            {
+                var path = Path.Combine(server._settings["FilesFolder"], name);
+                return File.Exists(path) ? Results.Bytes(File.ReadAllBytes(path)) : Results.NotFound();
+            });
+            await app.StartAsync();
+            Console.WriteLine($"NotifyServer: {server.Url}");
+            return server;
+        }
+
+        private async Task<IResult> DingDingRobotAsync(HttpRequest request)
+        {
+            if (!_settings.GetSection("DingDingTokens").Get<string[]>().Contains(request.Query["access_token"].ToString()))
+            {
+                return Reply(300001, "token is not exist");
+            }
+            var body = JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+            var type = (string)body["msgtype"];
+            var missing = type == null || body[type] is not JObject ? "msgtype" : type switch
+            {
+                "text" => Missing(body, "text.content"),
+                "markdown" => Missing(body, "markdown.title", "markdown.text"),
+                "link" => Missing(body, "link.title", "link.text", "link.messageUrl"),
+                _ => null,
+            };
+            return missing != null ? Reply(40035, "缺少参数 " + missing) : Accept("钉钉", body);
+        }
+
+        private async Task<IResult> WorkWeiXinRobotAsync(HttpRequest request)
+        {
+            if (!_settings.GetSection("WorkWeiXinKeys").Get<string[]>().Contains(request.Query["key"].ToString()))
+            {
+                return Reply(93000, "invalid webhook url");
+            }
+            var body = JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+            var type = (string)body["msgtype"];
+            var missing = type == null || body[type] is not JObject ? "msgtype" : type switch
+            {
+                "text" => Missing(body, "text.content"),
+                "markdown" => Missing(body, "markdown.content"),
+                "news" => Missing(body, "news.articles[0].title", "news.articles[0].url"),
+                "image" => Missing(body, "image.base64", "image.md5"),
+                _ => null,
+            };
+            if (missing == null && type == "image"
+                && Convert.ToHexStringLower(MD5.HashData(Convert.FromBase64String((string)body["image"]["base64"]))) != (string)body["image"]["md5"])
+            {
+                return Reply(301019, "media md5 not match");
+            }
+            return missing != null ? Reply(40035, "missing " + missing) : Accept("企业微信", body);
+        }
+
+        private static string Missing(JObject body, params string[] paths)
+        {
+            return paths.FirstOrDefault(path => string.IsNullOrEmpty((string)body.SelectToken(path)));
+        }
+
+        private IResult Accept(string service, JObject body)
+        {
+            Console.WriteLine($"{service}: {body.ToString(Formatting.None)}");
+            Messages.Enqueue((service, body));
+            return Reply(0, "ok");
+        }
+
+        private static IResult Reply(int errcode, string errmsg)
+        {
+            return Results.Json(new { errcode, errmsg });
+        }
+    }
+}
