@@ -59,7 +59,7 @@ namespace RALVAVEX.NotifyMessage
         /// <returns></returns>
         private async Task<string> RefreshAccessToken()
         {
-            string url = $"https://qyapi.weixin.qq.com/cgi-bin/gettoken?corpid={ _workWeiXinConfig.CorpID}&corpsecret={ _workWeiXinConfig.CorpSecret}";
+            string url = $"{NotifyMessageClient.WorkWeiXinHost}/cgi-bin/gettoken?corpid={ _workWeiXinConfig.CorpID}&corpsecret={ _workWeiXinConfig.CorpSecret}";
             var token = await WebHelper.GetAsync<WorkWeiXinAccessToken>(url);
             if (token.ErrCode != 0)
             {
@@ -94,7 +94,7 @@ namespace RALVAVEX.NotifyMessage
         private async Task<string> GetSendMessageUrlAsync()
         {
             var access_token = await GetAccessTokenAsync();
-            return $"https://qyapi.weixin.qq.com/cgi-bin/message/send?access_token={access_token}";
+            return $"{NotifyMessageClient.WorkWeiXinHost}/cgi-bin/message/send?access_token={access_token}";
         }
 
         #region 消息推送接口

@@ -1,4 +1,4 @@
-// 替身服务：代替本机无法访问的钉钉机器人、企业微信机器人和存放图片的网站。
+// 替身服务：代替本机无法访问的钉钉机器人、企业微信机器人、企业微信应用消息接口和存放图片的网站。
 // 按真实服务的规则检查本库发送的字段，接受的消息打印为一行并保存在内存中，供测试读取。
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -12,6 +12,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace NotifyServer
@@ -23,11 +24,21 @@ namespace NotifyServer
         /// </summary>
         public ConcurrentQueue<(string Service, JObject Body)> Messages { get; } = new();
 
+        /// <summary>
+        /// 已发放的 access_token 数
+        /// </summary>
+        public int TokensIssued;
+
         public WebApplication App { get; private set; }
 
         public string Url => App.Urls.First();
 
         private IConfiguration _settings;
+
+        /// <summary>
+        /// 已发放的 access_token 及其过期时间
+        /// </summary>
+        private readonly ConcurrentDictionary<string, DateTime> _tokens = new();
 
         public static async Task Main(string[] args)
         {
@@ -43,6 +54,8 @@ namespace NotifyServer
             var app = server.App = builder.Build();
             app.MapPost("/robot/send", server.DingDingRobotAsync);
             app.MapPost("/cgi-bin/webhook/send", server.WorkWeiXinRobotAsync);
+            app.MapGet("/cgi-bin/gettoken", server.GetToken);
+            app.MapPost("/cgi-bin/message/send", server.AppMessageAsync);
             app.MapGet("/files/{name}", (string name) =>
             {
                 var path = Path.Combine(server._settings["FilesFolder"], name);
@@ -93,6 +106,51 @@ namespace NotifyServer
                 return Reply(301019, "media md5 not match");
             }
             return missing != null ? Reply(40035, "missing " + missing) : Accept("企业微信", body);
+        }
+
+        private IResult GetToken(HttpRequest request)
+        {
+            if (request.Query["corpid"] != _settings["CorpId"] || request.Query["corpsecret"] != _settings["CorpSecret"])
+            {
+                return Reply(40001, "invalid corpid or corpsecret");
+            }
+            var token = Guid.NewGuid().ToString("N");
+            var expiresIn = _settings.GetValue("TokenExpiresIn", 7200);
+            _tokens[token] = DateTime.UtcNow.AddSeconds(expiresIn);
+            Interlocked.Increment(ref TokensIssued);
+            return Results.Json(new { errcode = 0, errmsg = "ok", access_token = token, expires_in = expiresIn });
+        }
+
+        private async Task<IResult> AppMessageAsync(HttpRequest request)
+        {
+            if (!_tokens.TryGetValue(request.Query["access_token"].ToString(), out var expires))
+            {
+                return Reply(40014, "invalid access_token");
+            }
+            if (expires < DateTime.UtcNow)
+            {
+                return Reply(42001, "access_token expired");
+            }
+            var body = JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+            if ((int?)body["agentid"] != _settings.GetValue<int>("AgentId"))
+            {
+                return Reply(40056, "invalid agentid");
+            }
+            foreach (var field in new[] { "touser", "toparty", "totag" })
+            {
+                body[field] = new JArray(((string)body[field] ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries));
+            }
+            if (!body["touser"].Any() && !body["toparty"].Any() && !body["totag"].Any())
+            {
+                return Reply(40031, "touser, toparty and totag are all empty");
+            }
+            var missing = (string)body["msgtype"] switch
+            {
+                "text" => Missing(body, "text.content"),
+                "markdown" => Missing(body, "markdown.content"),
+                _ => "msgtype",
+            };
+            return missing != null ? Reply(40035, "missing " + missing) : Accept("企业微信应用", body);
         }
 
         private static string Missing(JObject body, params string[] paths)

@@ -10,7 +10,7 @@ namespace RALVAVEX.NotifyMessage.Models.WorkWeiXin.MessagePush
         /// </summary>
         [JsonProperty("touser")]
         public string ToUser { get; set; }
-        [JsonProperty("ToParty")]
+        [JsonProperty("toparty")]
         public string ToParty { get; set; }
         [JsonProperty("totag")]
         public string ToTag { get; set; }
