@@ -1,28 +1,40 @@
-// 替身服务：代替本机无法访问的钉钉机器人、企业微信机器人、企业微信应用消息接口和存放图片的网站。
+// 替身服务：代替本机无法访问的钉钉机器人、企业微信机器人、企业微信应用消息接口、存放图片的网站和 SMTP 服务器。
 // 按真实服务的规则检查本库发送的字段，接受的消息打印为一行并保存在内存中，供测试读取。
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
+using MimeKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SmtpServer;
+using SmtpServer.Authentication;
+using SmtpServer.Protocol;
+using SmtpServer.Storage;
 using System;
+using System.Buffers;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
 namespace NotifyServer
 {
-    public class Server
+    public class Server : IMessageStore
     {
         /// <summary>
         /// 接受的消息：服务名与消息体
         /// </summary>
         public ConcurrentQueue<(string Service, JObject Body)> Messages { get; } = new();
+
+        /// <summary>
+        /// 接受的邮件
+        /// </summary>
+        public ConcurrentQueue<MimeMessage> Mails { get; } = new();
 
         /// <summary>
         /// 已发放的 access_token 数
@@ -62,7 +74,17 @@ namespace NotifyServer
                 return File.Exists(path) ? Results.Bytes(File.ReadAllBytes(path)) : Results.NotFound();
             });
             await app.StartAsync();
-            Console.WriteLine($"NotifyServer: {server.Url}");
+
+            // SMTP：不使用 TLS，允许明文 AUTH PLAIN/LOGIN，只接受设置中的用户
+            var smtpPort = server._settings.GetValue<int>("SmtpPort");
+            var options = new SmtpServerOptionsBuilder().ServerName("127.0.0.1")
+                .Endpoint(endpoint => endpoint.Endpoint(new IPEndPoint(IPAddress.Loopback, smtpPort)).AllowUnsecureAuthentication(true).AuthenticationRequired(true))
+                .Build();
+            var services = new SmtpServer.ComponentModel.ServiceProvider();
+            services.Add(new DelegatingUserAuthenticator((user, password) => user == server._settings["MailUser"] && password == server._settings["MailPassword"]));
+            services.Add(server);
+            _ = new SmtpServer.SmtpServer(options, services).StartAsync(app.Lifetime.ApplicationStopping);
+            Console.WriteLine($"NotifyServer: {server.Url}, SMTP 127.0.0.1:{smtpPort}");
             return server;
         }
 
@@ -151,6 +173,15 @@ namespace NotifyServer
                 _ => "msgtype",
             };
             return missing != null ? Reply(40035, "missing " + missing) : Accept("企业微信应用", body);
+        }
+
+        public async Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+        {
+            var mail = await MimeMessage.LoadAsync(new MemoryStream(buffer.ToArray()), cancellationToken);
+            string Addresses(InternetAddressList list) => string.Join(",", list.Mailboxes.Select(c => c.Address));
+            Console.WriteLine($"邮件: from {Addresses(mail.From)} to {Addresses(mail.To)} cc {Addresses(mail.Cc)} subject {mail.Subject}");
+            Mails.Enqueue(mail);
+            return SmtpResponse.Ok;
         }
 
         private static string Missing(JObject body, params string[] paths)
