@@ -50,6 +50,10 @@ namespace RALVAVEX.NotifyMessage
             }
             string url = message.IsDingDingNotice() ? $"{DingDingHost}/robot/send?access_token={token}" : $"{WorkWeiXinHost}/cgi-bin/webhook/send?key={token}";
             string json = message.ToJson();
+            if (json == null)
+            {
+                return new SendResult { ErrMsg = "消息内容生成失败", ErrCode = -1 };
+            }
             return await SendAsync(url, json);
         }
 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -102,6 +103,25 @@ namespace RALVAVEX.NotifyMessage.Tests
                 Assert.Equal(Convert.ToHexStringLower(MD5.HashData(bytes)), (string)image["md5"]);
             }
             Assert.Equal(url, (string)dingding["image"]["FilePath"]);
+
+            var missing = await NotifyMessageClient.SendMessageAsync(Key, new ImageMessage(NoticeTypeEnum.企业微信) { FilePath = url + ".missing" });
+            Assert.Equal(-1, missing.ErrCode);
+
+            // 界面线程在等待时不执行投递回来的操作，在这样的线程上生成网络图片消息不应卡死
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                new ImageMessage(NoticeTypeEnum.企业微信) { FilePath = url }.ToJson();
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(10)));
+        }
+
+        private class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+            }
         }
 
         [Fact]

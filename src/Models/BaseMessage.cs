@@ -123,6 +123,11 @@ namespace RALVAVEX.NotifyMessage.Models
                 //图片使用 base64 格式,此格式 钉钉 不支持
                 var bs64 = ImageToBase64(FilePath);
                 var MD5Value = GetMD5HashFromFile(FilePath);
+                if (bs64 == null || MD5Value == null)
+                {
+                    //图片读取或下载失败，不生成消息
+                    return null;
+                }
                 var info = new { base64 = bs64, md5 = MD5Value };
                 return msg.Replace("@", JsonConvert.SerializeObject(info));
             }
@@ -157,9 +162,9 @@ namespace RALVAVEX.NotifyMessage.Models
         private async Task<byte[]> GetUrlContent(string url)
         {
             using (var client = new System.Net.Http.HttpClient())
-            using (var result = await client.GetAsync(url))
+            using (var result = await client.GetAsync(url).ConfigureAwait(false))
             {
-                return result.IsSuccessStatusCode ? await result.Content.ReadAsByteArrayAsync() : null;
+                return result.IsSuccessStatusCode ? await result.Content.ReadAsByteArrayAsync().ConfigureAwait(false) : null;
             }
         }
 
@@ -204,7 +209,7 @@ namespace RALVAVEX.NotifyMessage.Models
         {
             try
             {
-                using (System.IO.FileStream file = new System.IO.FileStream(fileName, System.IO.FileMode.Open))
+                using (System.IO.FileStream file = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                     System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
                     byte[] retVal = md5.ComputeHash(file);
