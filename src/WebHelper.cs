@@ -60,18 +60,18 @@ namespace RALVAVEX.NotifyMessage
                     {
                         return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(result);
                     }
-                    var data1 = new T();
-                    data1.ErrMsg = string.Empty;
-                    data1.ErrCode = -1;
-                    return data1;
+                    var errorResult = new T();
+                    errorResult.ErrMsg = string.Empty;
+                    errorResult.ErrCode = -1;
+                    return errorResult;
                 }
             }
             catch (Exception ex)
             {
-                var datantm = new T();
-                datantm.ErrMsg = ex.Message;
-                datantm.ErrCode = -1;
-                return datantm;
+                var errorResult = new T();
+                errorResult.ErrMsg = ex.Message;
+                errorResult.ErrCode = -1;
+                return errorResult;
             }
         }
     }

@@ -79,10 +79,10 @@ namespace RALVAVEX.NotifyMessage
         /// <returns></returns>
         private async Task<string> GetAccessTokenAsync()
         {
-            var cacheToekn = await _cacheManager.GetAsync<string>(AccessTokenCacheKey);
-            if (!string.IsNullOrWhiteSpace(cacheToekn))
+            var cacheToken = await _cacheManager.GetAsync<string>(AccessTokenCacheKey);
+            if (!string.IsNullOrWhiteSpace(cacheToken))
             {
-                return cacheToekn;
+                return cacheToken;
             }
             return await RefreshAccessToken();
         }
