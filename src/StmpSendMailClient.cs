@@ -80,8 +80,7 @@ namespace RALVAVEX.NotifyMessage
             {
                 if (!item.IsEmpty())
                 {
-                    var temp = item.Split(new[] { ';', '\n' }).ToList().Select(c => new MailboxAddress(c, c));
-                    mailAddressList.AddRange(temp);
+                    mailAddressList.AddRange(item.Split(new[] { ';', '\n' }).Select(c => new MailboxAddress(c, c)));
                 }
             }
             return mailAddressList;

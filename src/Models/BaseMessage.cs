@@ -297,10 +297,9 @@ namespace RALVAVEX.NotifyMessage.Models
         public override string ToJson()
         {
             string msg = base.ToJson();
-            string json = string.Empty;
             if (IsDingDingNotice())
             {
-                json = JsonConvert.SerializeObject(this);
+                string json = JsonConvert.SerializeObject(this);
                 return msg.Replace("@", json);
             }
             else
